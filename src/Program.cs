@@ -213,10 +213,9 @@ namespace Elratix.Aps.Tools
 		private static X509Certificate2 ImportCertificate(string certFileName)
 		{
 			var pwd = AskPassword();
-			X509Certificate2 cert = new X509Certificate2();
 			// UserKeySet puts the private key in the current user's key store rather than the
 			// machine store.
-			cert.Import(certFileName, pwd, X509KeyStorageFlags.UserKeySet);
+			X509Certificate2 cert = new X509Certificate2(certFileName, pwd, X509KeyStorageFlags.UserKeySet);
 			return cert;
 		}
 
