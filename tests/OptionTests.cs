@@ -13,7 +13,7 @@ public class OptionTests : IDisposable
 		var (code, output, _) = Apssign.Run(dir, flag);
 		Assert.Equal(0, code);
 		foreach (var text in new[] { "Usage:", "Example:", "Options:", "-c, --certificate=VALUE", "Path to a certificate file.",
-			"-o, --output=VALUE", "Name of output file.", "-i, --input=VALUE", "Path to input file.", "-?", "-h", "--help",
+			"-o, --output=VALUE", "Name of output file.", "-i, --input=VALUE", "Path to input file.", "-?,", "-h,", "--help",
 			"Show usage information.", "--version", "Show version information." })
 			Assert.Contains(text, output);
 		Assert.All(output.Split('\n'), line => Assert.True(line.Length <= 80, line));
