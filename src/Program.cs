@@ -215,8 +215,7 @@ namespace Elratix.Aps.Tools
 			var pwd = AskPassword();
 			// UserKeySet puts the private key in the current user's key store rather than the
 			// machine store.
-			X509Certificate2 cert = new X509Certificate2(certFileName, pwd, X509KeyStorageFlags.UserKeySet);
-			return cert;
+			return new X509Certificate2(certFileName, pwd, X509KeyStorageFlags.UserKeySet);
 		}
 
 		private static void SignXml(string inputFileName, string outputFileName, X509Certificate2 cert)
