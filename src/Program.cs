@@ -351,6 +351,6 @@ namespace Elratix.Aps.Tools
 		}
 		#endregion Main Program
 		private const string TRANSFORM_X_PATH = @"ancestor-or-self::file[parent::file]";
-		private const string TRANSFORM_ALGORITHM = "http://www.w3.org/TR/1999/REC-xpath-19991116";
+		private const string TRANSFORM_ALGORITHM = SignedXml.XmlDsigXPathTransformUrl;
 	}
 }
