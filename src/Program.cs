@@ -238,10 +238,10 @@ namespace Elratix.Aps.Tools
 			reference.Uri = "";
 
 			// The reference signs every node the XPath selects: file elements that sit directly
-			// under another file element, plus their ancestors.
+			// under another file element, and everything inside them.
 			var t = CreateXPathTransform(TRANSFORM_X_PATH);
-			// The Algorithm has to be set again here, because the digest and the verifier only use
-			// the transform this URI names.
+			// The same URI that the transform's constructor sets; the Reference names the transform
+			// by it.
 			t.Algorithm = TRANSFORM_ALGORITHM;
 			reference.AddTransform(t);
 
@@ -251,8 +251,8 @@ namespace Elratix.Aps.Tools
 			signedXml.KeyInfo = keyInfo;
 			signedXml.ComputeSignature();
 			XmlElement xmlDigitalSignature = signedXml.GetXml();
-			// The signature is appended as the last child of the root. It is not excluded from its
-			// own digest, so a verifier has to apply the same transform.
+			// The signature is appended as the last child of the root, outside every nested file
+			// element, so the XPath transform leaves it out of the digest that a verifier computes.
 			xmlData.DocumentElement.AppendChild(xmlData.ImportNode(xmlDigitalSignature, true));
 			xmlData.Save(outputFileName);
 		}
